@@ -85,8 +85,8 @@ namespace DalraVia.Games.ForzaUdp
         }
 
         public TelemetryGroupMask SupportedGroups =>
-            TelemetryGroupMask.Core |
-            TelemetryGroupMask.Tires |
+            TelemetryGroupMask.CoreDrivetrain |
+            TelemetryGroupMask.Tires4 |
             TelemetryGroupMask.TempsFluids |
             TelemetryGroupMask.RaceLap;
 
@@ -291,12 +291,12 @@ namespace DalraVia.Games.ForzaUdp
             // the engine running.
             if (isRaceOn && engineRpm > 50f) flags |= VehicleFlags.EngineRunning;
             // Handbrake counts as on above half travel, 128 of 255.
-            if (pedalHandbrake > 127) flags |= VehicleFlags.Handbrake;
+            if (pedalHandbrake > 127) flags |= VehicleFlags.ParkingBrake;
             // Exactly empty fuel does not raise LowFuel. Only levels strictly between 0 and 12%
             // do.
-            if (fuelFraction > 0f && fuelFraction < 0.12f) flags |= VehicleFlags.LowFuel;
+            if (fuelFraction > 0f && fuelFraction < 0.12f) flags |= VehicleFlags.LowFuelWarn;
 
-            snapshot.ActiveGroups = TelemetryGroupMask.Core | TelemetryGroupMask.Tires | TelemetryGroupMask.TempsFluids | TelemetryGroupMask.RaceLap;
+            snapshot.ActiveGroups = TelemetryGroupMask.CoreDrivetrain | TelemetryGroupMask.Tires4 | TelemetryGroupMask.TempsFluids | TelemetryGroupMask.RaceLap;
             // GearCount is never below 6. When in eighth gear, it reports 8.
             snapshot.Core = new CoreDrivetrainGroup
             {

@@ -13,7 +13,7 @@ public sealed record ScsGameInstallInfo(
     string GameRootPath,
     string PluginsDirectory,
     ScsPluginStatus Status,
-    string FoundPluginPath
+    string FoundPluginPath = ""
 );
 
 /// <summary>

@@ -19,7 +19,7 @@ public sealed class ScsTruckSimAdapter : IGameAdapter
 
     public string Id => _isAts ? "ats" : "ets2";
     public string DisplayName => _isAts ? "American Truck Simulator" : "Euro Truck Simulator 2";
-    public TelemetryGroupMask SupportedGroups => TelemetryGroupMask.Core | TelemetryGroupMask.Temps | TelemetryGroupMask.Truck;
+    public TelemetryGroupMask SupportedGroups => TelemetryGroupMask.CoreDrivetrain | TelemetryGroupMask.TempsFluids | TelemetryGroupMask.TruckNav;
 
     public SessionMetaMessage? CurrentSessionMeta => _currentMeta;
     public TrackGeometryMessage? CurrentTrackGeometry => null;
@@ -107,16 +107,16 @@ public sealed class ScsTruckSimAdapter : IGameAdapter
         if (data.EngineEnabled || data.EngineRpm > 100f) flags |= VehicleFlags.EngineRunning;
         if (data.LightsBeamLow) flags |= VehicleFlags.HeadlightsLow;
         if (data.LightsBeamHigh) flags |= VehicleFlags.HeadlightsHigh;
-        if (data.BlinkerLeftOn) flags |= VehicleFlags.BlinkerLeft;
-        if (data.BlinkerRightOn) flags |= VehicleFlags.BlinkerRight;
+        if (data.BlinkerLeftOn) flags |= VehicleFlags.LeftBlinker;
+        if (data.BlinkerRightOn) flags |= VehicleFlags.RightBlinker;
         if (data.LightsHazard) flags |= VehicleFlags.Hazards;
-        if (data.ParkBrake) flags |= VehicleFlags.ParkBrake;
+        if (data.ParkBrake) flags |= VehicleFlags.ParkingBrake;
         // Cruise also counts as on while a set speed above 0.5 m/s is reported.
-        if (data.CruiseControl || data.CruiseControlSpeedMs > 0.5f) flags |= VehicleFlags.Cruise;
-        if (data.RetarderBrake > 0 || data.MotorBrake) flags |= VehicleFlags.Retarder;
-        if (data.FuelWarning) flags |= VehicleFlags.FuelWarning;
-        if (data.AirPressureWarning || data.AirPressureEmergency) flags |= VehicleFlags.BrakeAirWarning;
-        if (data.WaterTemperatureWarning) flags |= VehicleFlags.WaterTempWarning;
+        if (data.CruiseControl || data.CruiseControlSpeedMs > 0.5f) flags |= VehicleFlags.CruiseActive;
+        if (data.RetarderBrake > 0 || data.MotorBrake) flags |= VehicleFlags.RetarderActive;
+        if (data.FuelWarning) flags |= VehicleFlags.LowFuelWarn;
+        if (data.AirPressureWarning || data.AirPressureEmergency) flags |= VehicleFlags.LowAirWarn;
+        if (data.WaterTemperatureWarning) flags |= VehicleFlags.OverheatWarn;
 
         // Steer is negated before normalising, which flips the game's sign convention.
         snapshot.Core = new CoreDrivetrainGroup

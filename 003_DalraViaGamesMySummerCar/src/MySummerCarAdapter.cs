@@ -71,7 +71,7 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
     }
 
     public TelemetryGroupMask SupportedGroups =>
-        TelemetryGroupMask.Core | TelemetryGroupMask.TempsFluids;
+        TelemetryGroupMask.CoreDrivetrain | TelemetryGroupMask.TempsFluids;
 
     public SessionMetaMessage? CurrentSessionMeta { get; private set; }
 
@@ -300,17 +300,17 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
 
         var flags = VehicleFlags.None;
         if (rpmWrite > 120f) flags |= VehicleFlags.EngineRunning;
-        if ((showLights & DlFullBeam) != 0) flags |= VehicleFlags.Headlights | VehicleFlags.HighBeam;
-        if ((showLights & DlHandbrake) != 0) flags |= VehicleFlags.Handbrake;
+        if ((showLights & DlFullBeam) != 0) flags |= VehicleFlags.HeadlightsLow | VehicleFlags.HeadlightsHigh;
+        if ((showLights & DlHandbrake) != 0) flags |= VehicleFlags.ParkingBrake;
         if ((showLights & DlSignalL) != 0) flags |= VehicleFlags.LeftBlinker;
         if ((showLights & DlSignalR) != 0) flags |= VehicleFlags.RightBlinker;
         if ((showLights & DlSignalAny) != 0) flags |= VehicleFlags.Hazards;
         // An empty tank at exactly 0 is not flagged low, and neither is a tank at 15% or more (5.4
         // L).
-        if (fuelNorm > 0f && fuelNorm < 0.15f) flags |= VehicleFlags.FuelLow;
-        if (engTemp > 105f || (showLights & DlOilWarn) != 0) flags |= VehicleFlags.EngineWarn;
+        if (fuelNorm > 0f && fuelNorm < 0.15f) flags |= VehicleFlags.LowFuelWarn;
+        if (engTemp > 105f || (showLights & DlOilWarn) != 0) flags |= VehicleFlags.OverheatWarn;
 
-        snap.ActiveGroups = TelemetryGroupMask.Core | TelemetryGroupMask.TempsFluids;
+        snap.ActiveGroups = TelemetryGroupMask.CoreDrivetrain | TelemetryGroupMask.TempsFluids;
         snap.Core = new CoreDrivetrainGroup
         {
             SpeedKmh = wheelSpeed,
@@ -381,11 +381,11 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
             // field is absent.
             if (ReadBool(root, "engineRunning") ?? rpm > 120f) flags |= VehicleFlags.EngineRunning;
             if (ReadBool(root, "headlights", "headlightsLow", "lights") == true)
-                flags |= VehicleFlags.Headlights;
+                flags |= VehicleFlags.HeadlightsLow;
             if (ReadBool(root, "highBeam", "headlightsHigh") == true)
-                flags |= VehicleFlags.Headlights | VehicleFlags.HighBeam;
+                flags |= VehicleFlags.HeadlightsLow | VehicleFlags.HeadlightsHigh;
             if (ReadBool(root, "handbrake", "parkingBrake") == true)
-                flags |= VehicleFlags.Handbrake;
+                flags |= VehicleFlags.ParkingBrake;
             if (ReadBool(root, "leftBlinker", "blinkerLeft") == true)
                 flags |= VehicleFlags.LeftBlinker;
             if (ReadBool(root, "rightBlinker", "blinkerRight") == true)
@@ -395,11 +395,11 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
             // Requiring litres above 0 keeps a missing or zero fuel reading from raising the
             // warning.
             if (fuelCap > 0f && fuelLiters / fuelCap < 0.15f && fuelLiters > 0f)
-                flags |= VehicleFlags.FuelLow;
+                flags |= VehicleFlags.LowFuelWarn;
             if (water > 105f)
-                flags |= VehicleFlags.EngineWarn;
+                flags |= VehicleFlags.OverheatWarn;
 
-            snap.ActiveGroups = TelemetryGroupMask.Core | TelemetryGroupMask.TempsFluids;
+            snap.ActiveGroups = TelemetryGroupMask.CoreDrivetrain | TelemetryGroupMask.TempsFluids;
             snap.Core = new CoreDrivetrainGroup
             {
                 SpeedKmh = MathF.Max(0f, speedKmh),

@@ -9,7 +9,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Windows.Storage.Streams;
 using Windows.Devices.Bluetooth.Rfcomm;
-using Windows.Devices.Enumeration;
 using Windows.Networking;
 using Windows.Networking.Sockets;
 using Microsoft.Win32;
@@ -104,7 +103,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
 
     private async Task InitializeProviderAsync()
     {
-        var serviceGuid = Guid.Parse(BluetoothProtocol.ServiceUuid);
+        var serviceGuid = Guid.Parse(ProtocolConstants.BluetoothServiceUuid);
         var serviceId = RfcommServiceId.FromUuid(serviceGuid);
 
         try
@@ -297,7 +296,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
         public async ValueTask SendControlAsync(ControlMessage message, CancellationToken ct = default)
         {
             var payload = ControlMessageSerializer.SerializeUtf8(message);
-            await WriteRawFrameAsync(MsgType.ControlJson, ++_seq, _stateProvider().TsMs, payload, ct).ConfigureAwait(false);
+            await WriteRawFrameAsync(MsgType.JsonControl, ++_seq, _stateProvider().TsMs, payload, ct).ConfigureAwait(false);
         }
 
         private async Task ProcessFrameAsync(
@@ -315,7 +314,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
                     case MsgType.Ping:
                         await WriteRawFrameAsync(MsgType.Pong, ++_seq, tsMs, ReadOnlyMemory<byte>.Empty, ct).ConfigureAwait(false);
                         break;
-                    case MsgType.ControlJson:
+                    case MsgType.JsonControl:
                         var msg = ControlMessageSerializer.Deserialize(rawFrame.Span[16..]);
                         await HandleControlAsync(msg, onHandshakeComplete, onButtonCommand, onShutdownRequested, ct).ConfigureAwait(false);
                         break;

@@ -44,6 +44,11 @@ public sealed class LanTransportServer : ITransportServer
     private readonly Func<BridgeHttpStatusInfo>? _httpStatusProvider;
     private readonly Func<ControlMessage, CancellationToken, Task<int>>? _broadcastControlAsync;
     public string? PairingToken { get; set; }
+    /// <summary>
+    /// Where discovery beacons go: the broadcast address (and every subnet broadcast) by default,
+    /// or this address alone when pointed elsewhere.
+    /// </summary>
+    public IPAddress BeaconAddress { get; set; } = IPAddress.Broadcast;
     private TcpListener? _tcpListener;
     private UdpClient? _telemetryUdp;
     private UdpClient? _discoveryUdp;
@@ -672,10 +677,11 @@ public sealed class LanTransportServer : ITransportServer
                 var payload = BuildBeaconPayload();
                 try
                 {
-                    await _discoveryUdp.SendAsync(payload, new IPEndPoint(IPAddress.Broadcast, _discoveryPort), ct).ConfigureAwait(false);
+                    await _discoveryUdp.SendAsync(payload, new IPEndPoint(BeaconAddress, _discoveryPort), ct).ConfigureAwait(false);
                 }
                 catch { /* intentionally swallowed */ }
 
+                if (!BeaconAddress.Equals(IPAddress.Broadcast)) continue;
                 foreach (var bcast in NetworkInterfaceHelper.GetSubnetBroadcastAddresses())
                 {
                     try

@@ -305,14 +305,14 @@ public sealed class F1UdpAdapter : IGameAdapter
 
         // Only the flags this packet reports are cleared. PitLimiter, DrsAvailable and LowFuel
         // come from car status packets and are kept.
-        VehicleFlags flags = snapshot.Core.Flags & ~(VehicleFlags.EngineRunning | VehicleFlags.DrsOpen);
+        VehicleFlags flags = snapshot.Core.Flags & ~(VehicleFlags.EngineRunning | VehicleFlags.DrsActive);
         if (engineRpm > 500)
         {
             flags |= VehicleFlags.EngineRunning;
         }
         if (drs)
         {
-            flags |= VehicleFlags.DrsOpen;
+            flags |= VehicleFlags.DrsActive;
         }
 
         snapshot.ActiveGroups |= TelemetryGroupMask.CoreDrivetrain | TelemetryGroupMask.Tires4 | TelemetryGroupMask.TempsFluids;
@@ -426,7 +426,7 @@ public sealed class F1UdpAdapter : IGameAdapter
 
         // Only the flags set by car status are cleared, so EngineRunning and DrsOpen from
         // telemetry packets survive.
-        VehicleFlags flags = snapshot.Core.Flags & ~(VehicleFlags.PitLimiter | VehicleFlags.DrsAvailable | VehicleFlags.LowFuel);
+        VehicleFlags flags = snapshot.Core.Flags & ~(VehicleFlags.PitLimiter | VehicleFlags.DrsAvailable | VehicleFlags.LowFuelWarn);
         if (pitLimiter)
         {
             flags |= VehicleFlags.PitLimiter;
@@ -439,7 +439,7 @@ public sealed class F1UdpAdapter : IGameAdapter
         // which sets LowFuel.
         if (fuelCapacity > 0 && (fuelInTank / fuelCapacity) < 0.1f)
         {
-            flags |= VehicleFlags.LowFuel;
+            flags |= VehicleFlags.LowFuelWarn;
         }
 
         snapshot.ActiveGroups |= TelemetryGroupMask.CoreDrivetrain | TelemetryGroupMask.TempsFluids;

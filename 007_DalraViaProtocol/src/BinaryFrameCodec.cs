@@ -17,21 +17,21 @@ public static class BinaryFrameCodec
     public static int ComputePayloadSize(TelemetryGroupMask groupMask)
     {
         var size = 0;
-        if ((groupMask & TelemetryGroupMask.CoreDrivetrain) != 0) size += BinarySchema.CoreDrivetrainSize;
-        if ((groupMask & TelemetryGroupMask.TempsFluids) != 0) size += BinarySchema.TempsFluidsSize;
-        if ((groupMask & TelemetryGroupMask.Tires4) != 0) size += BinarySchema.Tires4Size;
-        if ((groupMask & TelemetryGroupMask.RaceLap) != 0) size += BinarySchema.RaceLapSize;
-        if ((groupMask & TelemetryGroupMask.TruckNav) != 0) size += BinarySchema.TruckNavSize;
+        if ((groupMask & TelemetryGroupMask.CoreDrivetrain) != 0) size += ProtocolConstants.CoreDrivetrainSize;
+        if ((groupMask & TelemetryGroupMask.TempsFluids) != 0) size += ProtocolConstants.TempsFluidsSize;
+        if ((groupMask & TelemetryGroupMask.Tires4) != 0) size += ProtocolConstants.Tires4Size;
+        if ((groupMask & TelemetryGroupMask.RaceLap) != 0) size += ProtocolConstants.RaceLapSize;
+        if ((groupMask & TelemetryGroupMask.TruckNav) != 0) size += ProtocolConstants.TruckNavSize;
         return size;
     }
 
-    public static int ComputeTelemetryFrameSize(TelemetryGroupMask groupMask) => BinarySchema.FrameHeaderSize + ComputePayloadSize(groupMask);
+    public static int ComputeTelemetryFrameSize(TelemetryGroupMask groupMask) => ProtocolConstants.HeaderSize + ComputePayloadSize(groupMask);
 
     public static void WriteHeader(Span<byte> dest, in FrameHeader header)
     {
         // Bytes 0 to 3 are single bytes (magic, magic, version, type). Bytes 4 to 15 hold
         // sequence, timestamp and mask as uint32.
-        if (dest.Length < BinarySchema.FrameHeaderSize) throw new ArgumentException("Destination buffer is too small for 16-byte header.", nameof(dest));
+        if (dest.Length < ProtocolConstants.HeaderSize) throw new ArgumentException("Destination buffer is too small for 16-byte header.", nameof(dest));
 
         dest[0] = header.Magic0;
         dest[1] = header.Magic1;
@@ -49,7 +49,7 @@ public static class BinaryFrameCodec
     /// </summary>
     public static bool TryReadHeader(ReadOnlySpan<byte> src, out FrameHeader header)
     {
-        if (src.Length < BinarySchema.FrameHeaderSize)
+        if (src.Length < ProtocolConstants.HeaderSize)
         {
             header = default;
             return false;
@@ -76,12 +76,12 @@ public static class BinaryFrameCodec
         // Telemetry frames must go through WriteTelemetryFrame so that the header mask matches the
         // group bytes that follow.
         if (msgType == MsgType.Telemetry) throw new ArgumentException("Use WriteTelemetryFrame for Telemetry frames.", nameof(msgType));
-        var totalSize = BinarySchema.FrameHeaderSize + payload.Length;
+        var totalSize = ProtocolConstants.HeaderSize + payload.Length;
         if (dest.Length < totalSize) throw new ArgumentException("Destination buffer too small for control frame.", nameof(dest));
 
         var header = FrameHeader.CreateControl(msgType, sequence, timestampMs);
         WriteHeader(dest, header);
-        if (!payload.IsEmpty) payload.CopyTo(dest.Slice(BinarySchema.FrameHeaderSize));
+        if (!payload.IsEmpty) payload.CopyTo(dest.Slice(ProtocolConstants.HeaderSize));
         return totalSize;
     }
 
@@ -98,36 +98,36 @@ public static class BinaryFrameCodec
 
         // Groups are written in this order, and the reader walks the same order. Reordering either
         // side shifts every later offset.
-        var offset = BinarySchema.FrameHeaderSize;
+        var offset = ProtocolConstants.HeaderSize;
 
         if ((actualMask & TelemetryGroupMask.CoreDrivetrain) != 0)
         {
-            WriteCoreDrivetrain(dest.Slice(offset, BinarySchema.CoreDrivetrainSize), snapshot.Core);
-            offset += BinarySchema.CoreDrivetrainSize;
+            WriteCoreDrivetrain(dest.Slice(offset, ProtocolConstants.CoreDrivetrainSize), snapshot.Core);
+            offset += ProtocolConstants.CoreDrivetrainSize;
         }
 
         if ((actualMask & TelemetryGroupMask.TempsFluids) != 0)
         {
-            WriteTempsFluids(dest.Slice(offset, BinarySchema.TempsFluidsSize), snapshot.Temps);
-            offset += BinarySchema.TempsFluidsSize;
+            WriteTempsFluids(dest.Slice(offset, ProtocolConstants.TempsFluidsSize), snapshot.Temps);
+            offset += ProtocolConstants.TempsFluidsSize;
         }
 
         if ((actualMask & TelemetryGroupMask.Tires4) != 0)
         {
-            WriteTires4(dest.Slice(offset, BinarySchema.Tires4Size), snapshot.Tires);
-            offset += BinarySchema.Tires4Size;
+            WriteTires4(dest.Slice(offset, ProtocolConstants.Tires4Size), snapshot.Tires);
+            offset += ProtocolConstants.Tires4Size;
         }
 
         if ((actualMask & TelemetryGroupMask.RaceLap) != 0)
         {
-            WriteRaceLap(dest.Slice(offset, BinarySchema.RaceLapSize), snapshot.Race);
-            offset += BinarySchema.RaceLapSize;
+            WriteRaceLap(dest.Slice(offset, ProtocolConstants.RaceLapSize), snapshot.Race);
+            offset += ProtocolConstants.RaceLapSize;
         }
 
         if ((actualMask & TelemetryGroupMask.TruckNav) != 0)
         {
-            WriteTruckNav(dest.Slice(offset, BinarySchema.TruckNavSize), snapshot.Truck);
-            offset += BinarySchema.TruckNavSize;
+            WriteTruckNav(dest.Slice(offset, ProtocolConstants.TruckNavSize), snapshot.Truck);
+            offset += ProtocolConstants.TruckNavSize;
         }
 
         // This equals totalRequired, since each set group advanced the offset by exactly its size.
@@ -151,36 +151,36 @@ public static class BinaryFrameCodec
         if (src.Length < totalRequired) return false;
 
         snapshot.ActiveGroups = header.GroupMask;
-        var offset = BinarySchema.FrameHeaderSize;
+        var offset = ProtocolConstants.HeaderSize;
 
         if ((header.GroupMask & TelemetryGroupMask.CoreDrivetrain) != 0)
         {
-            snapshot.Core = ReadCoreDrivetrain(src.Slice(offset, BinarySchema.CoreDrivetrainSize));
-            offset += BinarySchema.CoreDrivetrainSize;
+            snapshot.Core = ReadCoreDrivetrain(src.Slice(offset, ProtocolConstants.CoreDrivetrainSize));
+            offset += ProtocolConstants.CoreDrivetrainSize;
         }
 
         if ((header.GroupMask & TelemetryGroupMask.TempsFluids) != 0)
         {
-            snapshot.Temps = ReadTempsFluids(src.Slice(offset, BinarySchema.TempsFluidsSize));
-            offset += BinarySchema.TempsFluidsSize;
+            snapshot.Temps = ReadTempsFluids(src.Slice(offset, ProtocolConstants.TempsFluidsSize));
+            offset += ProtocolConstants.TempsFluidsSize;
         }
 
         if ((header.GroupMask & TelemetryGroupMask.Tires4) != 0)
         {
-            snapshot.Tires = ReadTires4(src.Slice(offset, BinarySchema.Tires4Size));
-            offset += BinarySchema.Tires4Size;
+            snapshot.Tires = ReadTires4(src.Slice(offset, ProtocolConstants.Tires4Size));
+            offset += ProtocolConstants.Tires4Size;
         }
 
         if ((header.GroupMask & TelemetryGroupMask.RaceLap) != 0)
         {
-            snapshot.Race = ReadRaceLap(src.Slice(offset, BinarySchema.RaceLapSize));
-            offset += BinarySchema.RaceLapSize;
+            snapshot.Race = ReadRaceLap(src.Slice(offset, ProtocolConstants.RaceLapSize));
+            offset += ProtocolConstants.RaceLapSize;
         }
 
         if ((header.GroupMask & TelemetryGroupMask.TruckNav) != 0)
         {
             // This is the last group, so the offset is not advanced.
-            snapshot.Truck = ReadTruckNav(src.Slice(offset, BinarySchema.TruckNavSize));
+            snapshot.Truck = ReadTruckNav(src.Slice(offset, ProtocolConstants.TruckNavSize));
         }
 
         return true;

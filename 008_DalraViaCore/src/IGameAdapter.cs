@@ -15,7 +15,7 @@ public interface IGameAdapter : IDisposable
     /// </summary>
     bool IsAvailable { get; }
     /// <summary>
-    /// The engine masks this with AllLiveGroups, so other bits are never sent.
+    /// The engine masks this with All, so other bits are never sent.
     /// </summary>
     TelemetryGroupMask SupportedGroups { get; }
     /// <summary>

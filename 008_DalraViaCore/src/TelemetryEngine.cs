@@ -23,7 +23,7 @@ public enum BridgeMode
 
 /// <summary>
 /// Orchestrates the core telemetry loop. Polls the active game adapter at 30 Hz,
-/// multiplexes live groups (identity, pulse, driving core, thermal, 10 Hz wheels), and serializes/broadcasts
+/// multiplexes live groups (race lap, truck nav, core drivetrain, temps/fluids, 10 Hz tires), and serializes/broadcasts
 /// responsive binary packets to all active LAN clients on adaptive timing boundaries.
 /// </summary>
 public sealed class TelemetryEngine : IAsyncDisposable
@@ -259,32 +259,32 @@ public sealed class TelemetryEngine : IAsyncDisposable
                 }
 
                 // 4. Select the live groups for this tick and accumulate them for low-rate clients
-                var supported = newAdapter.SupportedGroups & TelemetryGroupMask.AllLiveGroups;
-                // After the first tick: tick 1 sends Identity only, tick 2 adds DrivingCore, tick
-                // 3 adds Pulse, Thermal and Wheels, and tick 6 carries all of them. The supported
+                var supported = newAdapter.SupportedGroups & TelemetryGroupMask.All;
+                // After the first tick: tick 1 sends RaceLap only, tick 2 adds CoreDrivetrain, tick
+                // 3 adds TruckNav, TempsFluids and Tires4, and tick 6 carries all of them. The supported
                 // mask then trims each set.
-                TelemetryGroupMask currentTracks = TelemetryGroupMask.Identity;
+                TelemetryGroupMask currentTracks = TelemetryGroupMask.RaceLap;
 
                 // Full refresh on the first tick or after a sim switch; staggered slices otherwise
                 if (currentTick == 0 || adapterSwitched)
                 {
-                    currentTracks = TelemetryGroupMask.AllLiveGroups;
+                    currentTracks = TelemetryGroupMask.All;
                 }
                 else
                 {
-                    if ((currentTick % 2) == 0) // 15 Hz driving core slice
-                        currentTracks |= TelemetryGroupMask.DrivingCore;
+                    if ((currentTick % 2) == 0) // 15 Hz core drivetrain slice
+                        currentTracks |= TelemetryGroupMask.CoreDrivetrain;
                     
-                    if ((currentTick % 3) == 0) // 10 Hz pulse / thermal / wheels slices
-                        currentTracks |= (TelemetryGroupMask.Pulse | TelemetryGroupMask.Thermal | TelemetryGroupMask.Wheels);
+                    if ((currentTick % 3) == 0) // 10 Hz truck nav / temps / tires slices
+                        currentTracks |= (TelemetryGroupMask.TruckNav | TelemetryGroupMask.TempsFluids | TelemetryGroupMask.Tires4);
                 }
 
                 var activeTracks = supported & currentTracks;
-                // If the sim supports none of this tick's groups, fall back to Identity. The
-                // result can still be None when Identity is unsupported.
+                // If the sim supports none of this tick's groups, fall back to RaceLap. The
+                // result can still be None when RaceLap is unsupported.
                 if (activeTracks == TelemetryGroupMask.None)
                 {
-                    activeTracks = supported & TelemetryGroupMask.Identity; // Fallback minimal
+                    activeTracks = supported & TelemetryGroupMask.RaceLap; // Fallback minimal
                 }
 
                 _pendingBtGroups |= activeTracks;
@@ -312,9 +312,9 @@ public sealed class TelemetryEngine : IAsyncDisposable
                             {
                                 if (payload30 == null)
                                 {
-                                    // Identity is always included if supported, on top of
+                                    // RaceLap is always included if supported, on top of
                                     // everything accumulated in _pendingBtGroups.
-                                    var downgradedTracks = (supported & _pendingBtGroups) | (supported & TelemetryGroupMask.Identity);
+                                    var downgradedTracks = (supported & _pendingBtGroups) | (supported & TelemetryGroupMask.RaceLap);
                                     var span30 = _scratch30Hz.AsSpan();
                                     uint seq30 = ++_sequence30Hz;
                                     int len30 = BinaryFrameCodec.WriteTelemetryFrame(span30, seq30, nowMs, downgradedTracks, in _latestSnapshot);
