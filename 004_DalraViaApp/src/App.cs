@@ -16,7 +16,7 @@ public partial class App : Application
     private bool _isShuttingDown;
     private readonly LocalizationStore _loc = new();
 
-    public App() : this(BridgeMode.Auto) { }
+    public App() : this(BridgeMode.AutoDetect) { }
 
     public App(BridgeMode initialMode)
     {
@@ -61,13 +61,13 @@ public partial class App : Application
 
         var autoModeItem = new System.Windows.Forms.ToolStripMenuItem("Mode: Auto-Detect Sim");
         // _runtime is null once shutdown has run, so a late menu click does nothing.
-        autoModeItem.Click += (_, _) => { if (_runtime != null) _runtime.Engine.Mode = BridgeMode.Auto; };
+        autoModeItem.Click += (_, _) => { if (_runtime != null) _runtime.Engine.Mode = BridgeMode.AutoDetect; };
 
         var truckModeItem = new System.Windows.Forms.ToolStripMenuItem("Mode: Mock Euro Truck Simulator 2");
-        truckModeItem.Click += (_, _) => { if (_runtime != null) _runtime.Engine.Mode = BridgeMode.Ets2; };
+        truckModeItem.Click += (_, _) => { if (_runtime != null) _runtime.Engine.Mode = BridgeMode.MockHighwayTruck; };
 
         var raceModeItem = new System.Windows.Forms.ToolStripMenuItem("Mode: Mock Assetto Corsa");
-        raceModeItem.Click += (_, _) => { if (_runtime != null) _runtime.Engine.Mode = BridgeMode.AssettoCorsa; };
+        raceModeItem.Click += (_, _) => { if (_runtime != null) _runtime.Engine.Mode = BridgeMode.MockGt3Race; };
 
         var exitItem = new System.Windows.Forms.ToolStripMenuItem("Quit DalraVia");
         exitItem.Click += (_, _) => RequestShutdown();
