@@ -51,7 +51,6 @@ public partial class MainWindow : Window
         }
         CopyLinkButton.IsEnabled = _pairingUrl is not null;
 
-        ShowStatus(engine.GetStatusSnapshot());
         RescanScsGames();
         engine.StatusUpdated += OnStatusUpdated;
         Closed += (_, _) => engine.StatusUpdated -= OnStatusUpdated;
