@@ -1,5 +1,5 @@
 // Stand-in for the WinRT RFCOMM service provider, for builds without Windows. There is no SDP
-// record here: advertising only marks the service as offered. Not the real Windows API.
+// record to advertise: the listener is reachable once bound. Not the real Windows API.
 using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
 
@@ -28,12 +28,11 @@ public sealed class RfcommServiceProvider
 
     public RfcommServiceId ServiceId { get; }
     public IDictionary<uint, IBuffer> SdpRawAttributes { get; } = new Dictionary<uint, IBuffer>();
-    public bool IsAdvertising { get; private set; }
 
     public static Task<RfcommServiceProvider> CreateAsync(RfcommServiceId serviceId) =>
         Task.FromResult(new RfcommServiceProvider(serviceId));
 
-    public void StartAdvertising(StreamSocketListener listener) => IsAdvertising = true;
+    public void StartAdvertising(StreamSocketListener listener) { }
 
-    public void StopAdvertising() => IsAdvertising = false;
+    public void StopAdvertising() { }
 }
