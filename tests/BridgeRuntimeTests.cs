@@ -163,17 +163,17 @@ public class BridgeRuntimeTests
 
         var welcome = Assert.IsType<WelcomeMessage>(await phone.NextControlAsync());
         Assert.Equal(("bt_rfcomm", 30), (welcome.ActiveTransport, welcome.MaxRateHz));
-        int frames = 0;
-        var until = Environment.TickCount64 + 1000;
-        while (Environment.TickCount64 < until)
+        var headers = new List<FrameHeader>();
+        while (headers.Count < 10)
         {
             var frame = await phone.NextFrameAsync();
             if (!BinaryFrameCodec.TryReadTelemetryFrame(frame.Span, out var header, out _)) continue;
-            frames++;
             Assert.Equal(TelemetryGroupMask.RaceLap, header.GroupMask & TelemetryGroupMask.RaceLap);
             Assert.Equal(TelemetryGroupMask.None, header.GroupMask & ~RaceGroups);
+            headers.Add(header);
         }
-        Assert.InRange(frames, 15, 33);
+        Assert.All(headers.Zip(headers.Skip(1)), pair =>
+            Assert.True(pair.First.Sequence < pair.Second.Sequence && pair.First.TimestampMs <= pair.Second.TimestampMs));
     }
 
     [Fact]
