@@ -45,7 +45,7 @@ public class BridgeRuntimeTests
         var first = await phone.NextTelemetryAsync();
         var later = await phone.NextTelemetryAsync();
         Assert.True(later.Header.Sequence > first.Header.Sequence);
-        Assert.True(later.Snapshot.Race.CurrentLapMs > first.Snapshot.Race.CurrentLapMs);
+        Assert.Equal(later.Header.TimestampMs - first.Header.TimestampMs, (uint)(later.Snapshot.Race.CurrentLapMs - first.Snapshot.Race.CurrentLapMs));
         Assert.Equal((ushort)20, first.Snapshot.Race.TotalLaps);
 
         await phone.SendAsync(new PingMessage { Nonce = 99, RequestedTransport = "udp" });
@@ -198,7 +198,9 @@ public class BridgeRuntimeTests
         var meta = await phone.NextControlAsync<SessionMetaMessage>();
         Assert.Equal(("forza", "Forza Car #1234"), (meta.Sim, meta.VehicleName));
         Assert.Equal("forza", bridge.Engine.ActiveSimId);
-        Assert.Equal(108f, (await phone.NextTelemetryAsync()).Snapshot.Core.SpeedKmh, 3);
+        var frame = await phone.NextTelemetryAsync();
+        for (int i = 0; i < 30 && (frame.Header.GroupMask & TelemetryGroupMask.CoreDrivetrain) == 0; i++) frame = await phone.NextTelemetryAsync();
+        Assert.Equal(108f, frame.Snapshot.Core.SpeedKmh, 3);
 
         feed.Cancel();
         await feeding;
