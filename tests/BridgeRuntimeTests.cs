@@ -80,8 +80,18 @@ public class BridgeRuntimeTests
         bridge.Engine.BridgeShutdownRequested += () => shutdownRequested.TrySetResult();
         using var phone = await WsPhone.ConnectAsync(bridge);
 
+        await Assert.ThrowsAsync<WebSocketException>(() => WsPhone.ConnectAsync(bridge, "https://evil.example"));
+        using var page = await WsPhone.ConnectAsync(bridge, "http://localhost:5173");
+
         await phone.SendTextAsync("{\"type\":\"teleport\"}");
         Assert.Equal("INVALID_MESSAGE", (await phone.NextControlAsync<ErrorMessage>()).Code);
+
+        // Commands before the hello are not taken.
+        await phone.SendAsync(new ButtonCommandMessage { Seq = 40, ActionId = "eject_seat" });
+        await phone.SendAsync(new ShutdownBridgeMessage());
+        await phone.SendAsync(new HelloMessage());
+        Assert.IsType<WelcomeMessage>(await phone.NextControlAsync());
+        Assert.False(shutdownRequested.Task.IsCompleted);
 
         await phone.SendAsync(new ButtonCommandMessage { Seq = 41, ActionId = "eject_seat" });
         var refused = await phone.NextControlAsync<ErrorMessage>();
@@ -159,9 +169,13 @@ public class BridgeRuntimeTests
         await using var bridge = await StartInModeAsync(BridgeMode.MockGt3Race);
         using var phone = await BtPhone.ConnectAsync(bridge);
 
+        var shutdownRequested = false;
+        bridge.Engine.BridgeShutdownRequested += () => shutdownRequested = true;
+        await phone.SendAsync(new ShutdownBridgeMessage());
         await phone.SendAsync(new HelloMessage { Transport = "bt_rfcomm" });
 
         var welcome = Assert.IsType<WelcomeMessage>(await phone.NextControlAsync());
+        Assert.False(shutdownRequested);
         Assert.Equal(("bt_rfcomm", 30), (welcome.ActiveTransport, welcome.MaxRateHz));
         var headers = new List<FrameHeader>();
         while (headers.Count < 10)

@@ -65,9 +65,10 @@ internal sealed class WsPhone : IDisposable
 {
     private readonly ClientWebSocket _ws = new();
 
-    public static async Task<WsPhone> ConnectAsync(TestBridge bridge)
+    public static async Task<WsPhone> ConnectAsync(TestBridge bridge, string? origin = null)
     {
         var phone = new WsPhone();
+        if (origin != null) phone._ws.Options.SetRequestHeader("Origin", origin);
         await phone._ws.ConnectAsync(new Uri($"ws://127.0.0.1:{bridge.Lan.TcpPort}{ProtocolConstants.WebSocketPath}"), Timeout());
         return phone;
     }

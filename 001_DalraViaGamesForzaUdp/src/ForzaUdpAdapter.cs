@@ -95,7 +95,7 @@ namespace DalraVia.Games.ForzaUdp
 
         public void SetListeningEnabled(bool enabled)
         {
-            UdpClient? udp;
+            UdpClient? udp = null;
             lock (_sync)
             {
                 // After Dispose, listening can never be re-enabled.
@@ -112,14 +112,15 @@ namespace DalraVia.Games.ForzaUdp
                         _udpClient = udp;
                         _listenCts = new CancellationTokenSource();
                         IsListening = true;
-                        // The loop receives on the local client captured here, not on the field,
-                        // which StopListeningInternal later clears.
-                        _listenTask = Task.Run(() => ReceiveLoopAsync(udp, _listenCts.Token));
+                        // The loop receives on the local client and token captured here, not on
+                        // the fields, which StopListeningInternal later clears.
+                        var ct = _listenCts.Token;
+                        _listenTask = Task.Run(() => ReceiveLoopAsync(udp, ct));
                     }
                     catch
                     {
                         IsListening = false;
-                        _udpClient?.Dispose();
+                        udp?.Dispose();
                         _udpClient = null;
                     }
                     return;

@@ -378,7 +378,9 @@ public static partial class SteamLibraryLocator
         var tempCmd = Path.Combine(Path.GetTempPath(), $"dalravia-scs-install-{Guid.NewGuid():N}.cmd");
         try
         {
-            var lines = new List<string> { "@echo off", "setlocal" };
+            // File.WriteAllLines writes UTF-8 without a BOM, so cmd is switched to code page 65001
+            // before it reads a line that holds a path.
+            var lines = new List<string> { "@echo off", "chcp 65001 >nul", "setlocal" };
             foreach (var game in targets)
             {
                 // Quotes are removed because they would end the quoted argument. Each % is doubled

@@ -87,9 +87,10 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
 
             if (enabled)
             {
+                UdpClient? udp = null;
                 try
                 {
-                    var udp = new UdpClient(AddressFamily.InterNetwork);
+                    udp = new UdpClient(AddressFamily.InterNetwork);
                     // ReuseAddress only takes effect when set before Bind.
                     udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     udp.Client.Bind(new IPEndPoint(IPAddress.Any, _listenPort));
@@ -104,7 +105,7 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
                     // If the bind fails, the adapter stays stopped, and a later
                     // SetListeningEnabled(true) tries again.
                     IsListening = false;
-                    _udpClient?.Dispose();
+                    udp?.Dispose();
                     _udpClient = null;
                 }
             }

@@ -80,8 +80,8 @@ public sealed class BluetoothRfcommServer : ITransportServer
         foreach (var kvp in _sessions)
         {
             kvp.Value.Dispose();
+            if (_sessions.TryRemove(kvp.Key, out _)) ClientDisconnected?.Invoke(kvp.Value);
         }
-        _sessions.Clear();
 
         IsRunning = false;
         StatusText = "Stopped";
@@ -91,10 +91,11 @@ public sealed class BluetoothRfcommServer : ITransportServer
     {
         if (e.Mode == PowerModes.Resume && _cts is not null && !_cts.IsCancellationRequested)
         {
+            var ct = _cts.Token;
             _ = Task.Run(async () =>
             {
-                // Allow hardware time to resume
-                await Task.Delay(1200).ConfigureAwait(false);
+                // Allow hardware time to resume; a stop within the delay cancels the restart.
+                await Task.Delay(1200, ct).ConfigureAwait(false);
                 TeardownProvider();
                 await InitializeProviderAsync().ConfigureAwait(false);
             });
@@ -296,7 +297,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
         public async ValueTask SendControlAsync(ControlMessage message, CancellationToken ct = default)
         {
             var payload = ControlMessageSerializer.SerializeUtf8(message);
-            await WriteRawFrameAsync(MsgType.JsonControl, ++_seq, _stateProvider().TsMs, payload, ct).ConfigureAwait(false);
+            await WriteRawFrameAsync(MsgType.JsonControl, Interlocked.Increment(ref _seq), _stateProvider().TsMs, payload, ct).ConfigureAwait(false);
         }
 
         private async Task ProcessFrameAsync(
@@ -312,7 +313,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
                 switch (header.MsgType)
                 {
                     case MsgType.Ping:
-                        await WriteRawFrameAsync(MsgType.Pong, ++_seq, tsMs, ReadOnlyMemory<byte>.Empty, ct).ConfigureAwait(false);
+                        await WriteRawFrameAsync(MsgType.Pong, Interlocked.Increment(ref _seq), tsMs, ReadOnlyMemory<byte>.Empty, ct).ConfigureAwait(false);
                         break;
                     case MsgType.JsonControl:
                         var msg = ControlMessageSerializer.Deserialize(rawFrame.Span[16..]);
@@ -337,7 +338,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
                     {
                         await SendControlAsync(new ErrorMessage
                         {
-                            Seq = ++_seq,
+                            Seq = Interlocked.Increment(ref _seq),
                             TsMs = tsMs,
                             Code = "PROTOCOL_VERSION_MISMATCH",
                             Message = $"Unsupported protocol version {hello.ProtocolVersion}. Expected 1.",
@@ -352,7 +353,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
 
                     await SendControlAsync(new WelcomeMessage
                     {
-                        Seq = ++_seq,
+                        Seq = Interlocked.Increment(ref _seq),
                         TsMs = tsMs,
                         ProtocolVersion = 1,
                         BridgeVersion = typeof(BluetoothRfcommServer).Assembly.GetName().Version?.ToString(3) ?? "1.0.0",
@@ -374,7 +375,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
                 case PingMessage ping:
                     await SendControlAsync(new PongMessage
                     {
-                        Seq = ++_seq,
+                        Seq = Interlocked.Increment(ref _seq),
                         TsMs = tsMs,
                         Nonce = ping.Nonce,
                         ServerTsMs = tsMs,
@@ -382,11 +383,11 @@ public sealed class BluetoothRfcommServer : ITransportServer
                     }, ct).ConfigureAwait(false);
                     break;
 
-                case ButtonCommandMessage btnCmd:
+                case ButtonCommandMessage btnCmd when _handshakeDone:
                     onButtonCommand(btnCmd);
                     break;
 
-                case ShutdownBridgeMessage:
+                case ShutdownBridgeMessage when _handshakeDone:
                     onShutdownRequested();
                     break;
             }

@@ -134,8 +134,8 @@ public sealed class LanTransportServer : ITransportServer
         foreach (var session in _sessions)
         {
             await session.Value.CloseAsync().ConfigureAwait(false);
+            if (_sessions.TryRemove(session.Key, out _)) ClientDisconnected?.Invoke(session.Value);
         }
-        _sessions.Clear();
 
         await Task.WhenAll(
             IgnoreCancel(_acceptTask),
@@ -256,6 +256,13 @@ public sealed class LanTransportServer : ITransportServer
                 if (!request.Headers.TryGetValue("Sec-WebSocket-Key", out var clientKey) || string.IsNullOrEmpty(clientKey))
                 {
                     await WriteHttpResponseAsync(stream, "400 Bad Request", [], null, allowedOrigin, false, ct).ConfigureAwait(false);
+                    return;
+                }
+
+                // Browsers always send Origin on a WebSocket upgrade; phone apps send none.
+                if (!string.IsNullOrEmpty(origin) && allowedOrigin is null)
+                {
+                    await WriteHttpResponseAsync(stream, "403 Forbidden", Encoding.UTF8.GetBytes("{\"error\":\"origin_not_allowed\"}"), "application/json", null, false, ct).ConfigureAwait(false);
                     return;
                 }
 
@@ -910,11 +917,11 @@ public sealed class LanTransportServer : ITransportServer
                     }, ct).ConfigureAwait(false);
                     break;
 
-                case ButtonCommandMessage buttonCmd:
+                case ButtonCommandMessage buttonCmd when _handshakeDone:
                     onButtonCommand(buttonCmd);
                     break;
 
-                case ShutdownBridgeMessage:
+                case ShutdownBridgeMessage when _handshakeDone:
                     onShutdownRequested();
                     break;
 

@@ -98,24 +98,26 @@ public sealed class F1UdpAdapter : IGameAdapter
 
             if (enabled)
             {
+                UdpClient? udp = null;
                 try
                 {
-                    UdpClient udp = new(AddressFamily.InterNetwork);
+                    udp = new(AddressFamily.InterNetwork);
                     udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     udp.Client.Bind(new IPEndPoint(IPAddress.Any, _listenPort));
                     _udpClient = udp;
                     _listenCts = new CancellationTokenSource();
                     IsListening = true;
-                    // The loop is given the local socket rather than the field, so clearing the
-                    // field on stop does not affect a receive already in progress.
-                    _listenTask = Task.Run(() => ReceiveLoopAsync(udp, _listenCts.Token));
+                    // The loop is given the local socket and token rather than the fields, so
+                    // clearing the fields on stop does not affect a receive already in progress.
+                    var ct = _listenCts.Token;
+                    _listenTask = Task.Run(() => ReceiveLoopAsync(udp, ct));
                 }
                 catch
                 {
                     // A failed bind leaves the adapter not listening, and no exception reaches the
                     // caller.
                     IsListening = false;
-                    _udpClient?.Dispose();
+                    udp?.Dispose();
                     _udpClient = null;
                 }
             }
