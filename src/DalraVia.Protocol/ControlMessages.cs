@@ -27,7 +27,7 @@ public sealed record HelloMessage : ControlMessage
     public override string Type => "hello";
 
     [JsonPropertyName("protocolVersion")]
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = ProtocolConstants.ProtocolVersion;
 
     [JsonPropertyName("clientName")]
     public string ClientName { get; init; } = "DalraVia Android";
@@ -42,11 +42,11 @@ public sealed record HelloMessage : ControlMessage
     public bool PreferUdp { get; init; } = true;
 
     [JsonPropertyName("udpPort")]
-    public int UdpPort { get; init; } = 19841;
+    public int UdpPort { get; init; } = ProtocolConstants.DefaultUdpPort;
 
     /// <summary>
-    /// 0x1F is written as the number 31, which sets bits 0 to 4.
+    /// All is written as the number 31, which sets bits 0 to 4.
     /// </summary>
     [JsonPropertyName("requestedGroups")]
-    public uint RequestedGroups { get; init; } = 0x1FU; // All
+    public uint RequestedGroups { get; init; } = (uint)TelemetryGroupMask.All;
 }

@@ -102,23 +102,22 @@ public sealed class StreamFrameReader
                 && slice[2] == ProtocolConstants.Magic0
                 && slice[3] == ProtocolConstants.Magic1
                 && slice[4] == ProtocolConstants.ProtocolVersion
-                && slice[5] is >= 1 and <= 4;
+                && slice[5] is >= (byte)MsgType.Telemetry and <= (byte)MsgType.Pong;
 
             if (headerLooksValid)
             {
-                var typed = (MsgType)slice[5];
+                var msgType = (MsgType)slice[5];
                 // A telemetry length must match the size computed from its mask, and the mask must
                 // have no bits outside All. Ping and pong are header-only. A mismatch slides the
                 // scan by one byte to resynchronise.
-                var structureOk = typed switch
+                var structureOk = msgType switch
                 {
                     MsgType.Telemetry =>
-                        BinaryFrameCodec.TryReadHeader(slice.Slice(2, ProtocolConstants.HeaderSize), out var th)
-                        && (th.GroupMask & ~TelemetryGroupMask.All) == TelemetryGroupMask.None
-                        && length == BinaryFrameCodec.ComputeTelemetryFrameSize(th.GroupMask),
+                        BinaryFrameCodec.TryReadHeader(slice.Slice(2, ProtocolConstants.HeaderSize), out var telemetryHeader)
+                        && (telemetryHeader.GroupMask & ~TelemetryGroupMask.All) == TelemetryGroupMask.None
+                        && length == BinaryFrameCodec.ComputeTelemetryFrameSize(telemetryHeader.GroupMask),
                     MsgType.Ping or MsgType.Pong => length == ProtocolConstants.HeaderSize,
-                    MsgType.JsonControl =>
-                        true,
+                    MsgType.JsonControl => true,
                     _ => false
                 };
 
@@ -128,30 +127,30 @@ public sealed class StreamFrameReader
                     continue;
                 }
 
-            var framedSize = length + ProtocolConstants.StreamFramingOverhead;
-            // If a plausible header's full packet has not arrived yet, scanning stops. The junk
-            // before it is dropped and the candidate is kept.
-            if (slice.Length < framedSize)
-            {
-                break;
-            }
+                var framedSize = length + ProtocolConstants.StreamFramingOverhead;
+                // If a plausible header's full packet has not arrived yet, scanning stops. The junk
+                // before it is dropped and the candidate is kept.
+                if (slice.Length < framedSize)
+                {
+                    break;
+                }
 
-            var raw = slice.Slice(2, length);
-            var trailingCrc = BinaryPrimitives.ReadUInt16LittleEndian(slice.Slice(2 + length, 2));
-            // A CRC mismatch is treated as a false sync. The scan moves on by one byte rather than
-            // the claimed length, because the length may be garbage too.
-            if (Crc16Ccitt.Compute(raw) != trailingCrc)
-            {
-                consumed++;
-                continue;
-            }
+                var raw = slice.Slice(2, length);
+                var trailingCrc = BinaryPrimitives.ReadUInt16LittleEndian(slice.Slice(2 + length, 2));
+                // A CRC mismatch is treated as a false sync. The scan moves on by one byte rather than
+                // the claimed length, because the length may be garbage too.
+                if (Crc16Ccitt.Compute(raw) != trailingCrc)
+                {
+                    consumed++;
+                    continue;
+                }
 
-            var copy = raw.ToArray();
-            consumed += framedSize;
-            // Removes the skipped junk and the returned packet in one shift.
-            Compact(consumed);
-            rawFrame = copy;
-            return true;
+                var copy = raw.ToArray();
+                consumed += framedSize;
+                // Removes the skipped junk and the returned packet in one shift.
+                Compact(consumed);
+                rawFrame = copy;
+                return true;
             }
 
             consumed++;

@@ -12,7 +12,7 @@ namespace DalraVia.Protocol
         /// <summary>
         /// Get-only, so every welcome reports this type. The defaults below fill any property an
         /// initializer leaves out, and HostName is read from Environment.MachineName each time one
-        /// is built. SupportedGroups defaults to 0x1F, binary 11111, so the lowest five group bits
+        /// is built. SupportedGroups defaults to All, binary 11111, so the lowest five group bits
         /// are set.
         /// </summary>
         public override string Type => "welcome";
@@ -21,7 +21,7 @@ namespace DalraVia.Protocol
         /// Версія мережевого протоколу DalraVia, яку підтримує програма-міст.
         /// </summary>
         [JsonPropertyName("protocolVersion")]
-        public int ProtocolVersion { get; init; } = 1;
+        public int ProtocolVersion { get; init; } = ProtocolConstants.ProtocolVersion;
 
         /// <summary>
         /// Семантична версія програмного мосту DalraVia.
@@ -45,13 +45,13 @@ namespace DalraVia.Protocol
         /// UDP-порт для обміну телеметрією.
         /// </summary>
         [JsonPropertyName("udpPort")]
-        public int UdpPort { get; init; } = 19841;
+        public int UdpPort { get; init; } = ProtocolConstants.DefaultUdpPort;
 
         /// <summary>
         /// Бітова маска груп телеметрії, доступних у поточній інтеграції.
         /// </summary>
         [JsonPropertyName("supportedGroups")]
-        public uint SupportedGroups { get; init; } = 0x1F;
+        public uint SupportedGroups { get; init; } = (uint)TelemetryGroupMask.All;
 
         /// <summary>
         /// Максимальна частота відправки телеметрії, Гц.
