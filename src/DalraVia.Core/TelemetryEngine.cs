@@ -40,8 +40,8 @@ public sealed class TelemetryEngine : IAsyncDisposable
     /// Reused every tick. Payloads are copied out with ToArray before queuing, so overwriting this
     /// buffer on the next tick cannot change a frame still waiting in a client channel.
     /// </summary>
-    private readonly byte[] _scratch60Hz = new byte[208]; // Binary packet serialization scratch buffer
-    private readonly byte[] _scratch30Hz = new byte[208];
+    private readonly byte[] _scratchFullRate = new byte[ProtocolConstants.MaxTelemetryFrameSize]; // Binary packet serialization scratch buffer
+    private readonly byte[] _scratch30Hz = new byte[ProtocolConstants.MaxTelemetryFrameSize];
     
     private BridgeMode _mode = BridgeMode.AutoDetect;
     private IGameAdapter? _activeAdapter;
@@ -51,14 +51,14 @@ public sealed class TelemetryEngine : IAsyncDisposable
     /// Separate counters let each frame stream number its own frames. The low-rate counter only
     /// advances on ticks where a low-rate client is served.
     /// </summary>
-    private uint _sequence60Hz = 0;
+    private uint _sequenceFullRate = 0;
     private uint _sequence30Hz = 0;
     private long _tickCounter = 0;
     /// <summary>
     /// Groups sent since the last downgraded frame. They are merged into the frame for clients
     /// targeting 30 Hz or less.
     /// </summary>
-    private TelemetryGroupMask _pendingBtGroups = TelemetryGroupMask.None;
+    private TelemetryGroupMask _pendingLowRateGroups = TelemetryGroupMask.None;
 
     // Hz measurement
     private double _measuredHz = 0.0;
@@ -220,14 +220,14 @@ public sealed class TelemetryEngine : IAsyncDisposable
             long currentTick = _tickCounter++;
             uint nowMs = CurrentTimestampMs;
 
-            // 1. Auto-detect / select adapter
+            // Auto-detect / select adapter
             var newAdapter = SelectAdapter();
             // Going to or from null also counts as a switch. A sim that disappears and returns
             // gets its meta and geometry resent, and its next packet carries every group.
             bool adapterSwitched = newAdapter != _activeAdapter;
             _activeAdapter = newAdapter;
 
-            // 2. Poll adapter
+            // Poll adapter
             bool pollSuccess = false;
             bool metaChanged = adapterSwitched;
             bool geomChanged = adapterSwitched;
@@ -236,16 +236,16 @@ public sealed class TelemetryEngine : IAsyncDisposable
             {
                 // The adapter's change flags are ORed into the switch flags and only acted on when
                 // this returns true.
-                pollSuccess = newAdapter.TryPoll(nowMs, ref _latestSnapshot, out bool metaC, out bool geomC);
-                metaChanged |= metaC;
-                geomChanged |= geomC;
+                pollSuccess = newAdapter.TryPoll(nowMs, ref _latestSnapshot, out bool adapterMetaChanged, out bool adapterGeomChanged);
+                metaChanged |= adapterMetaChanged;
+                geomChanged |= adapterGeomChanged;
             }
 
             // With no adapter this stays false, which IsSessionActive and the status report as
             // idle.
             _sessionActive = pollSuccess;
 
-            // 3. Broadcast control messages (Meta & Geometry) if specific sim session or seed arrived
+            // Broadcast control messages (Meta & Geometry) if specific sim session or seed arrived
             if (pollSuccess && newAdapter != null)
             {
                 if (metaChanged && newAdapter.CurrentSessionMeta != null)
@@ -258,48 +258,47 @@ public sealed class TelemetryEngine : IAsyncDisposable
                     BroadcastControl(newAdapter.CurrentTrackGeometry with { TsMs = nowMs });
                 }
 
-                // 4. Select the live groups for this tick and accumulate them for low-rate clients
+                // Select the live groups for this tick and accumulate them for low-rate clients
                 var supported = newAdapter.SupportedGroups & TelemetryGroupMask.All;
                 // After the first tick: tick 1 sends RaceLap only, tick 2 adds CoreDrivetrain, tick
                 // 3 adds TruckNav, TempsFluids and Tires4, and tick 6 carries all of them. The supported
                 // mask then trims each set.
-                TelemetryGroupMask currentTracks = TelemetryGroupMask.RaceLap;
+                TelemetryGroupMask tickGroups = TelemetryGroupMask.RaceLap;
 
                 // Full refresh on the first tick or after a sim switch; staggered slices otherwise
                 if (currentTick == 0 || adapterSwitched)
                 {
-                    currentTracks = TelemetryGroupMask.All;
+                    tickGroups = TelemetryGroupMask.All;
                 }
                 else
                 {
                     if ((currentTick % 2) == 0) // 15 Hz core drivetrain slice
-                        currentTracks |= TelemetryGroupMask.CoreDrivetrain;
+                        tickGroups |= TelemetryGroupMask.CoreDrivetrain;
                     
                     if ((currentTick % 3) == 0) // 10 Hz truck nav / temps / tires slices
-                        currentTracks |= (TelemetryGroupMask.TruckNav | TelemetryGroupMask.TempsFluids | TelemetryGroupMask.Tires4);
+                        tickGroups |= (TelemetryGroupMask.TruckNav | TelemetryGroupMask.TempsFluids | TelemetryGroupMask.Tires4);
                 }
 
-                var activeTracks = supported & currentTracks;
+                var activeGroups = supported & tickGroups;
                 // If the sim supports none of this tick's groups, fall back to RaceLap. The
                 // result can still be None when RaceLap is unsupported.
-                if (activeTracks == TelemetryGroupMask.None)
+                if (activeGroups == TelemetryGroupMask.None)
                 {
-                    activeTracks = supported & TelemetryGroupMask.RaceLap; // Fallback minimal
+                    activeGroups = supported & TelemetryGroupMask.RaceLap; // Fallback minimal
                 }
 
-                _pendingBtGroups |= activeTracks;
+                _pendingLowRateGroups |= activeGroups;
 
-                // 5. Serialize a single optimized binary telemetry packet per tick & push to clients respecting per-client rate targets
+                // Serialize a single optimized binary telemetry packet per tick & push to clients respecting per-client rate targets
                 if (HasConnectedClients())
                 {
                     // Full-rate packet
-                    var span60 = _scratch60Hz.AsSpan();
-                    uint seq60 = ++_sequence60Hz;
+                    uint seqFullRate = ++_sequenceFullRate;
                     // Written on every tick with clients, even if only low-rate clients take a
-                    // frame, so seq60 advances once per such tick.
-                    int len60 = BinaryFrameCodec.WriteTelemetryFrame(span60, seq60, nowMs, activeTracks, in _latestSnapshot);
+                    // frame, so seqFullRate advances once per such tick.
+                    int lenFullRate = BinaryFrameCodec.WriteTelemetryFrame(_scratchFullRate, seqFullRate, nowMs, activeGroups, in _latestSnapshot);
 
-                    byte[]? payload60 = null;
+                    byte[]? payloadFullRate = null;
                     byte[]? payload30 = null;
 
                     foreach (var transport in _transports)
@@ -313,11 +312,10 @@ public sealed class TelemetryEngine : IAsyncDisposable
                                 if (payload30 == null)
                                 {
                                     // RaceLap is always included if supported, on top of
-                                    // everything accumulated in _pendingBtGroups.
-                                    var downgradedTracks = (supported & _pendingBtGroups) | (supported & TelemetryGroupMask.RaceLap);
-                                    var span30 = _scratch30Hz.AsSpan();
+                                    // everything accumulated in _pendingLowRateGroups.
+                                    var downgradedGroups = (supported & _pendingLowRateGroups) | (supported & TelemetryGroupMask.RaceLap);
                                     uint seq30 = ++_sequence30Hz;
-                                    int len30 = BinaryFrameCodec.WriteTelemetryFrame(span30, seq30, nowMs, downgradedTracks, in _latestSnapshot);
+                                    int len30 = BinaryFrameCodec.WriteTelemetryFrame(_scratch30Hz, seq30, nowMs, downgradedGroups, in _latestSnapshot);
                                     payload30 = _scratch30Hz[0..len30].ToArray();
                                 }
                                 // TryWrite's result is ignored, so a frame the channel refuses is
@@ -327,18 +325,18 @@ public sealed class TelemetryEngine : IAsyncDisposable
                             }
                             else
                             {
-                                if (payload60 == null)
+                                if (payloadFullRate == null)
                                 {
                                     // Copied once and shared by every full-rate client.
-                                    payload60 = _scratch60Hz[0..len60].ToArray();
+                                    payloadFullRate = _scratchFullRate[0..lenFullRate].ToArray();
                                 }
-                                client.TelemetryChannel.TryWrite(payload60);
+                                client.TelemetryChannel.TryWrite(payloadFullRate);
                             }
                         }
                     }
 
                     // Reset accumulated groups after writing the frames
-                    _pendingBtGroups = TelemetryGroupMask.None;
+                    _pendingLowRateGroups = TelemetryGroupMask.None;
                 }
                 else
                 {
@@ -347,12 +345,12 @@ public sealed class TelemetryEngine : IAsyncDisposable
                     {
                         // Cleared on even ticks only, so the first downgraded frame after a client
                         // appears carries groups from at most the last two ticks.
-                        _pendingBtGroups = TelemetryGroupMask.None;
+                        _pendingLowRateGroups = TelemetryGroupMask.None;
                     }
                 }
             }
 
-            // 6. Measure actual Hz
+            // Measure actual Hz
             _hzFrameCount++;
             long windowElapsed = _clock.ElapsedMilliseconds - _hzWindowStartMs;
             if (windowElapsed >= 500) // 500ms window for smoothed UI readouts
@@ -364,7 +362,7 @@ public sealed class TelemetryEngine : IAsyncDisposable
                 _hzWindowStartMs = _clock.ElapsedMilliseconds;
             }
 
-            // 7. Push UI status updates every 6th tick to minimize cross-thread pressure
+            // Push UI status updates every 6th tick to minimize cross-thread pressure
             if ((currentTick % 6) == 0)
             {
                 // Handlers run on the loop task and delay the next tick until they return.
@@ -472,21 +470,21 @@ public sealed class TelemetryEngine : IAsyncDisposable
         Log($"Client connected: {client.ClientName} ({client.ActiveTransport} @ {client.RemoteEndpoint})");
         
         // Immediately synchronize current session context to newly connected client
-        var ad = _activeAdapter;
+        var adapter = _activeAdapter;
         // The adapter is read once into a local because the loop task may replace _activeAdapter
         // while this handler runs.
-        if (ad != null)
+        if (adapter != null)
         {
             uint nowMs = CurrentTimestampMs;
             // Sent whenever the adapter holds meta or geometry, even if no session is active.
-            if (ad.CurrentSessionMeta != null)
+            if (adapter.CurrentSessionMeta != null)
             {
-                _ = SendControlSafeAsync(client, EnrichSessionMeta(ad.CurrentSessionMeta, nowMs));
+                _ = SendControlSafeAsync(client, EnrichSessionMeta(adapter.CurrentSessionMeta, nowMs));
             }
 
-            if (ad.CurrentTrackGeometry != null)
+            if (adapter.CurrentTrackGeometry != null)
             {
-                _ = SendControlSafeAsync(client, ad.CurrentTrackGeometry with { TsMs = nowMs });
+                _ = SendControlSafeAsync(client, adapter.CurrentTrackGeometry with { TsMs = nowMs });
             }
         }
     }
@@ -510,7 +508,7 @@ public sealed class TelemetryEngine : IAsyncDisposable
         // A rejection without a block reason is neither logged nor answered.
         if (allowed)
         {
-            string mappedKey = _inputInjector.TryResolveBinding(cmd.ActionId, out var ab) ? ab.DisplayKey : "?";
+            string mappedKey = _inputInjector.TryResolveBinding(cmd.ActionId, out var binding) ? binding.DisplayKey : "?";
             Log($"Button [{cmd.ActionId}] -> Key '{mappedKey}'");
         }
         else if (blockReason != null)
