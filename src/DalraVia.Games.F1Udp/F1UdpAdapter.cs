@@ -201,7 +201,7 @@ public sealed class F1UdpAdapter : IGameAdapter
                 _lastMetaMaxRpm = maxRpm;
                 CurrentSessionMeta = new SessionMetaMessage
                 {
-                    Sim = this.Id,
+                    Sim = Id,
                     VehicleName = packetFormat >= 2023 ? $"F1 {packetFormat % 100:D2} Car" : "F1 Car",
                     TrackName = "F1 Session",
                     MaxRpm = maxRpm,
@@ -305,7 +305,7 @@ public sealed class F1UdpAdapter : IGameAdapter
         float pressureFl = ReadFiniteFloat(entry, 48);
         float pressureFr = ReadFiniteFloat(entry, 52);
 
-        // Only the flags this packet reports are cleared. PitLimiter, DrsAvailable and LowFuel
+        // Only the flags this packet reports are cleared. PitLimiter, DrsAvailable and LowFuelWarn
         // come from car status packets and are kept.
         VehicleFlags flags = snapshot.Core.Flags & ~(VehicleFlags.EngineRunning | VehicleFlags.DrsActive);
         if (engineRpm > 500)
@@ -365,22 +365,22 @@ public sealed class F1UdpAdapter : IGameAdapter
 
         uint lastLapTimeMs = BinaryPrimitives.ReadUInt32LittleEndian(entry.Slice(0, 4));
         uint currentLapTimeMs = BinaryPrimitives.ReadUInt32LittleEndian(entry.Slice(4, 4));
-        ushort carPositionMs = BinaryPrimitives.ReadUInt16LittleEndian(entry.Slice(14, 2));
+        ushort deltaMsPart = BinaryPrimitives.ReadUInt16LittleEndian(entry.Slice(14, 2));
 
         int deltaMs;
         byte position, lap;
         if (is2024)
         {
-            byte carPositionMinutes = entry[16];
+            byte deltaMinutesPart = entry[16];
             // 2024+ splits the delta into whole minutes plus milliseconds. For example, 1 min and
             // 2500 ms gives 62500.
-            deltaMs = (carPositionMinutes * 60000) + carPositionMs;
+            deltaMs = (deltaMinutesPart * 60000) + deltaMsPart;
             position = entry[32];
             lap = entry[33];
         }
         else
         {
-            deltaMs = carPositionMs;
+            deltaMs = deltaMsPart;
             position = entry[30];
             lap = entry[31];
         }
@@ -426,7 +426,7 @@ public sealed class F1UdpAdapter : IGameAdapter
         byte maxGears = entry[21];
         bool drsAllowed = entry[22] > 0;
 
-        // Only the flags set by car status are cleared, so EngineRunning and DrsOpen from
+        // Only the flags set by car status are cleared, so EngineRunning and DrsActive from
         // telemetry packets survive.
         VehicleFlags flags = snapshot.Core.Flags & ~(VehicleFlags.PitLimiter | VehicleFlags.DrsAvailable | VehicleFlags.LowFuelWarn);
         if (pitLimiter)
@@ -438,7 +438,7 @@ public sealed class F1UdpAdapter : IGameAdapter
             flags |= VehicleFlags.DrsAvailable;
         }
         // The capacity check avoids dividing by zero. For example, 9.5 L of 110 L is about 0.086,
-        // which sets LowFuel.
+        // which sets LowFuelWarn.
         if (fuelCapacity > 0 && (fuelInTank / fuelCapacity) < 0.1f)
         {
             flags |= VehicleFlags.LowFuelWarn;

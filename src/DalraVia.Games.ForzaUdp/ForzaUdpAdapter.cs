@@ -293,7 +293,7 @@ namespace DalraVia.Games.ForzaUdp
             if (isRaceOn && engineRpm > 50f) flags |= VehicleFlags.EngineRunning;
             // Handbrake counts as on above half travel, 128 of 255.
             if (pedalHandbrake > 127) flags |= VehicleFlags.ParkingBrake;
-            // Exactly empty fuel does not raise LowFuel. Only levels strictly between 0 and 12%
+            // Exactly empty fuel does not raise LowFuelWarn. Only levels strictly between 0 and 12%
             // do.
             if (fuelFraction > 0f && fuelFraction < 0.12f) flags |= VehicleFlags.LowFuelWarn;
 

@@ -293,14 +293,14 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
 
         // Speed arrives in m/s and is taken as an absolute value, so reversing reads positive: 10
         // m/s is 36 km/h.
-        var wheelSpeed = MathF.Max(0f, MathF.Abs(speedMps) * 3.6f);
-        var rpmWrite = MathF.Max(0f, rpm);
+        var speedKmh = MathF.Max(0f, MathF.Abs(speedMps) * 3.6f);
+        var clampedRpm = MathF.Max(0f, rpm);
         // A non-finite level reads as empty. At 0.5, the fuel is 18 L of the 36 L tank.
         var fuelNorm = Math.Clamp(float.IsFinite(fuelNormalized) ? fuelNormalized : 0f, 0f, 1f);
         var fuelLiters = fuelNorm * SatsumaTankLiters;
 
         var flags = VehicleFlags.None;
-        if (rpmWrite > 120f) flags |= VehicleFlags.EngineRunning;
+        if (clampedRpm > 120f) flags |= VehicleFlags.EngineRunning;
         if ((showLights & DlFullBeam) != 0) flags |= VehicleFlags.HeadlightsLow | VehicleFlags.HeadlightsHigh;
         if ((showLights & DlHandbrake) != 0) flags |= VehicleFlags.ParkingBrake;
         if ((showLights & DlSignalL) != 0) flags |= VehicleFlags.LeftBlinker;
@@ -314,8 +314,8 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
         snap.ActiveGroups = TelemetryGroupMask.CoreDrivetrain | TelemetryGroupMask.TempsFluids;
         snap.Core = new CoreDrivetrainGroup
         {
-            SpeedKmh = wheelSpeed,
-            Rpm = rpmWrite,
+            SpeedKmh = speedKmh,
+            Rpm = clampedRpm,
             MaxRpm = 8000f,
             Gear = gear,
             GearCount = 4,
@@ -337,7 +337,7 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
             OilTempC = float.IsFinite(oilTemp) ? oilTemp : 0f,
             OilPressureBar = float.IsFinite(oilPressure) ? oilPressure : 0f,
             AirPressurePsi = 0f,
-            BatteryVoltage = (showLights & DlBattery) != 0 ? 11.4f : rpmWrite > 400f ? 13.8f : 12.4f
+            BatteryVoltage = (showLights & DlBattery) != 0 ? 11.4f : clampedRpm > 400f ? 13.8f : 12.4f
         };
         return true;
     }
@@ -361,8 +361,8 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
             var maxRpm = ReadFloat(root, "maxRpm", "redline") ?? 8000f;
             var gear = ReadInt(root, "gear") ?? 0;
             var water = ReadFloat(root, "waterTemp", "waterTempC", "engTemp", "coolantTemp", "coolant") ?? 0f;
-            var oilT = ReadFloat(root, "oilTemp", "oilTempC") ?? 0f;
-            var oilP = ReadFloat(root, "oilPressure", "oilPressureBar", "oilPress") ?? 0f;
+            var oilTemp = ReadFloat(root, "oilTemp", "oilTempC") ?? 0f;
+            var oilPressure = ReadFloat(root, "oilPressure", "oilPressureBar", "oilPress") ?? 0f;
             var fuel = ReadFloat(root, "fuel", "fuelLiters", "fuelLevel") ?? 0f;
             var fuelCap = ReadFloat(root, "fuelCapacity", "fuelMax") ?? SatsumaTankLiters;
             var battery = ReadFloat(root, "battery", "batteryVoltage", "voltage") ?? (rpm > 400f ? 13.8f : 12.4f);
@@ -423,8 +423,8 @@ public sealed class MySummerCarAdapter : IGameAdapter, IDisposable
                 FuelCapacity = fuelCap > 1f ? fuelCap : SatsumaTankLiters,
                 FuelRangeKm = MathF.Max(0f, fuelLiters) * 11f,
                 WaterTempC = water,
-                OilTempC = oilT,
-                OilPressureBar = oilP,
+                OilTempC = oilTemp,
+                OilPressureBar = oilPressure,
                 AirPressurePsi = 0f,
                 BatteryVoltage = battery
             };

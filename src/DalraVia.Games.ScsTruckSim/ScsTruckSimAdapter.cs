@@ -70,7 +70,7 @@ public sealed class ScsTruckSimAdapter : IGameAdapter
             // Values at or below 100 fall back to 2500. ShiftRpm is 80% of this, e.g. 2500 ->
             // 2000.
             int maxRpm = data.EngineRpmMax > 100f ? (int)MathF.Round(data.EngineRpmMax) : 2500;
-            int deliveryRemainingMin = data.DeliveryTimeAbs > data.TimeAbs ? (int)(data.DeliveryTimeAbs - data.TimeAbs) * 60 : 0;
+            int deliveryRemainingSec = data.DeliveryTimeAbs > data.TimeAbs ? (int)(data.DeliveryTimeAbs - data.TimeAbs) * 60 : 0;
 
             _currentMeta = new SessionMetaMessage
             {
@@ -89,7 +89,7 @@ public sealed class ScsTruckSimAdapter : IGameAdapter
                     SourceCity = data.CitySrc,
                     DestinationCity = data.CityDst,
                     Income = (long)data.JobIncome,
-                    DeadlineSec = deliveryRemainingMin
+                    DeadlineSec = deliveryRemainingSec
                 } : null
             };
             sessionMetaChanged = true;
@@ -136,8 +136,6 @@ public sealed class ScsTruckSimAdapter : IGameAdapter
             Flags = flags
         };
 
-        // 14.5038 psi per bar, e.g. 29 psi -> about 2.0 bar.
-        float oilBar = data.OilPressurePsi / 14.5038f;
         snapshot.Temps = new TempsFluidsGroup
         {
             FuelLiters = data.FuelLiters,
@@ -145,7 +143,8 @@ public sealed class ScsTruckSimAdapter : IGameAdapter
             FuelRangeKm = data.FuelRangeKm,
             WaterTempC = data.WaterTempC,
             OilTempC = data.OilTempC,
-            OilPressureBar = oilBar,
+            // 14.5038 psi per bar, e.g. 29 psi -> about 2.0 bar.
+            OilPressureBar = data.OilPressurePsi / 14.5038f,
             AirPressurePsi = data.AirPressurePsi,
             BatteryVoltage = data.BatteryVoltage
         };
@@ -153,7 +152,7 @@ public sealed class ScsTruckSimAdapter : IGameAdapter
         // Mean of five wear fractions, shown as a percent clamped to 0..100, e.g. 0.1, 0.2, 0.3,
         // 0, 0.4 -> 20.
         float wearAvg = (data.WearEngine + data.WearTransmission + data.WearCabin + data.WearChassis + data.WearWheels) / 5.0f;
-        byte tireWearPct = (byte)Math.Clamp(MathF.Round(wearAvg * 100f), 0f, 100f);
+        byte avgWearPct = (byte)Math.Clamp(MathF.Round(wearAvg * 100f), 0f, 100f);
 
         // Heading turns become radians, so 0.25 -> pi/2. Negative distances, times and speeds
         // become 0, and km/h values are capped at 255 to fit a byte.
@@ -168,7 +167,7 @@ public sealed class ScsTruckSimAdapter : IGameAdapter
             SpeedLimitKmh = (byte)Math.Clamp(MathF.Round(MathF.Max(0f, data.SpeedLimitMs) * 3.6f), 0f, 255f),
             CruiseTargetKmh = (byte)Math.Clamp(MathF.Round(MathF.Max(0f, data.CruiseControlSpeedMs) * 3.6f), 0f, 255f),
             RetarderLevel = (byte)Math.Clamp(data.RetarderBrake, 0, 255),
-            AvgWearPct = tireWearPct
+            AvgWearPct = avgWearPct
         };
 
         snapshot.ActiveGroups = SupportedGroups;

@@ -116,7 +116,7 @@ public static partial class SteamLibraryLocator
                         gameId,
                         displayName,
                         gameRoot,
-                        Path.Combine(gameRoot, "bin", "win_x64", "plugins"),
+                        pluginsDir,
                         ScsPluginStatus.PluginFolderMissing);
                     break;
                 }
