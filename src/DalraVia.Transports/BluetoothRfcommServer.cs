@@ -22,7 +22,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
     private const uint SdpServiceNameAttributeId = 0x0100;
     private const byte SdpServiceNameAttributeType = (4 << 3) | 5;
 
-    private readonly Func<(string State, bool SessionActive, uint TsMs)> _stateProvider;
+    private readonly Func<(string ActiveSimId, bool SessionActive, uint TsMs)> _stateProvider;
     private RfcommServiceProvider? _provider;
     private StreamSocketListener? _listener;
     private CancellationTokenSource? _cts;
@@ -32,7 +32,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
 
     public string StatusText { get; private set; } = "Stopped";
 
-    public BluetoothRfcommServer(Func<(string State, bool SessionActive, uint TsMs)> stateProvider)
+    public BluetoothRfcommServer(Func<(string ActiveSimId, bool SessionActive, uint TsMs)> stateProvider)
     {
         _stateProvider = stateProvider;
     }
@@ -40,7 +40,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
     public string Name => "Bluetooth RFCOMM";
     public bool IsRunning { get; private set; }
 
-    public IReadOnlyList<IClientSession> ConnectedClients => _sessions.Values.Cast<IClientSession>().ToList();
+    public IReadOnlyList<IClientSession> ConnectedClients => _sessions.Values.ToList();
 
     public event Action<IClientSession>? ClientConnected;
     public event Action<IClientSession>? ClientDisconnected;
@@ -104,15 +104,14 @@ public sealed class BluetoothRfcommServer : ITransportServer
 
     private async Task InitializeProviderAsync()
     {
-        var serviceGuid = Guid.Parse(ProtocolConstants.BluetoothServiceUuid);
-        var serviceId = RfcommServiceId.FromUuid(serviceGuid);
+        var serviceId = RfcommServiceId.FromUuid(ProtocolConstants.BluetoothServiceGuid);
 
         try
         {
             RfcommServiceProvider provider = await RfcommServiceProvider.CreateAsync(serviceId);
 
             var serviceName = System.Text.Encoding.UTF8.GetBytes("DalraVia");
-            var sdpWriter = new Windows.Storage.Streams.DataWriter();
+            var sdpWriter = new DataWriter();
             sdpWriter.WriteByte(SdpServiceNameAttributeType); // type: string
             sdpWriter.WriteByte((byte)serviceName.Length);
             sdpWriter.WriteBytes(serviceName);
@@ -197,7 +196,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
         private readonly StreamSocket _socket;
         private readonly DataReader _reader;
         private readonly DataWriter _writer;
-        private readonly Func<(string State, bool SessionActive, uint TsMs)> _stateProvider;
+        private readonly Func<(string ActiveSimId, bool SessionActive, uint TsMs)> _stateProvider;
         private readonly SemaphoreSlim _writeLock = new(1, 1);
         private readonly StreamFrameReader _frameReader = new(1024 * 4);
         private readonly Channel<byte[]> _channel = Channel.CreateBounded<byte[]>(new BoundedChannelOptions(1)
@@ -214,7 +213,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
         public string ClientName { get; private set; } = "Bluetooth Device";
         public TelemetryGroupMask RequestedGroups { get; private set; } = TelemetryGroupMask.All;
 
-        public BtClientSession(StreamSocket socket, Func<(string State, bool SessionActive, uint TsMs)> stateProvider)
+        public BtClientSession(StreamSocket socket, Func<(string ActiveSimId, bool SessionActive, uint TsMs)> stateProvider)
         {
             _socket = socket;
             _stateProvider = stateProvider;
@@ -274,16 +273,16 @@ public sealed class BluetoothRfcommServer : ITransportServer
 
         private async Task SendLoopAsync(CancellationToken ct)
         {
-            var framed = new byte[212];
+            var framed = new byte[ProtocolConstants.MaxTelemetryFrameSize + ProtocolConstants.StreamFramingOverhead];
             await foreach (var binaryPayload in _channel.Reader.ReadAllAsync(ct).ConfigureAwait(false))
             {
                 if (!_handshakeDone) continue;
 
-                int certLen = StreamFramer.WriteFramed(binaryPayload, framed);
+                int framedLen = StreamFramer.WriteFramed(binaryPayload, framed);
                 await _writeLock.WaitAsync(ct).ConfigureAwait(false);
                 try
                 {
-                    _writer.WriteBytes(framed[..certLen]);
+                    _writer.WriteBytes(framed[..framedLen]);
                     await _writer.StoreAsync().AsTask(ct).ConfigureAwait(false);
                     RecordSentFrame();
                 }
@@ -316,7 +315,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
                         await WriteRawFrameAsync(MsgType.Pong, Interlocked.Increment(ref _seq), tsMs, ReadOnlyMemory<byte>.Empty, ct).ConfigureAwait(false);
                         break;
                     case MsgType.JsonControl:
-                        var msg = ControlMessageSerializer.Deserialize(rawFrame.Span[16..]);
+                        var msg = ControlMessageSerializer.Deserialize(rawFrame.Span[ProtocolConstants.HeaderSize..]);
                         await HandleControlAsync(msg, onHandshakeComplete, onButtonCommand, onShutdownRequested, ct).ConfigureAwait(false);
                         break;
                 }
@@ -334,7 +333,7 @@ public sealed class BluetoothRfcommServer : ITransportServer
             switch (msg)
             {
                 case HelloMessage hello:
-                    if (hello.ProtocolVersion != 1)
+                    if (hello.ProtocolVersion != ProtocolConstants.ProtocolVersion)
                     {
                         await SendControlAsync(new ErrorMessage
                         {
@@ -348,14 +347,14 @@ public sealed class BluetoothRfcommServer : ITransportServer
                     }
 
                     ClientName = string.IsNullOrWhiteSpace(hello.ClientName) ? "Bluetooth Device" : hello.ClientName!;
-                    RequestedGroups = (TelemetryGroupMask)(hello.RequestedGroups & (uint)TelemetryGroupMask.All);
-                    var (state, sessionActive, _) = _stateProvider();
+                    RequestedGroups = (TelemetryGroupMask)hello.RequestedGroups & TelemetryGroupMask.All;
+                    var (_, sessionActive, _) = _stateProvider();
 
                     await SendControlAsync(new WelcomeMessage
                     {
                         Seq = Interlocked.Increment(ref _seq),
                         TsMs = tsMs,
-                        ProtocolVersion = 1,
+                        ProtocolVersion = ProtocolConstants.ProtocolVersion,
                         BridgeVersion = typeof(BluetoothRfcommServer).Assembly.GetName().Version?.ToString(3) ?? "1.0.0",
                         HostName = Environment.MachineName,
                         ActiveTransport = "bt_rfcomm",
@@ -395,10 +394,9 @@ public sealed class BluetoothRfcommServer : ITransportServer
 
         private async Task WriteRawFrameAsync(MsgType msgType, uint seq, uint tsMs, ReadOnlyMemory<byte> payload, CancellationToken ct)
         {
-            var outSize = 16 + payload.Length;
-            var ingress = new byte[outSize];
-            BinaryFrameCodec.WriteControlFrame(ingress, msgType, seq, tsMs, payload.Span);
-            var framed = StreamFramer.FrameToNewArray(ingress);
+            var rawFrame = new byte[ProtocolConstants.HeaderSize + payload.Length];
+            BinaryFrameCodec.WriteControlFrame(rawFrame, msgType, seq, tsMs, payload.Span);
+            var framed = StreamFramer.FrameToNewArray(rawFrame);
 
             await _writeLock.WaitAsync(ct).ConfigureAwait(false);
             try

@@ -27,7 +27,7 @@ public sealed class LanTransportServer : ITransportServer
     public int UdpPort => _udpPort;
     public int DiscoveryPort => _discoveryPort;
 
-    public IReadOnlyList<IClientSession> ConnectedClients => _sessions.Values.Cast<IClientSession>().ToList();
+    public IReadOnlyList<IClientSession> ConnectedClients => _sessions.Values.ToList();
     public event Action<IClientSession>? ClientConnected;
     public event Action<IClientSession>? ClientDisconnected;
     public event Action<IClientSession, ButtonCommandMessage>? ButtonCommandReceived;
@@ -60,7 +60,7 @@ public sealed class LanTransportServer : ITransportServer
 
     public LanTransportServer(
         Func<(string ActiveSimId, bool SessionActive, uint ServerTimeMs)> bridgeStateProvider,
-        int tcpPort = 19840, int udpPort = 19841, int discoveryPort = 19842,
+        int tcpPort = ProtocolConstants.DefaultTcpPort, int udpPort = ProtocolConstants.DefaultUdpPort, int discoveryPort = ProtocolConstants.DiscoveryUdpPort,
         string? pairingToken = null, Func<BridgeHttpStatusInfo>? httpStatusProvider = null,
         Func<ControlMessage, CancellationToken, Task<int>>? broadcastControlAsync = null)
     {
@@ -80,17 +80,17 @@ public sealed class LanTransportServer : ITransportServer
 
         try
         {
-            // 1. Open TCP Listener (HTTP port)
+            // Open TCP Listener (HTTP port)
             _tcpListener = new TcpListener(IPAddress.Any, _tcpPort);
             _tcpListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _tcpListener.Start();
 
-            // 2. Open Telemetry UDP Socket (Port 19841)
+            // Open Telemetry UDP Socket (Port 19841)
             _telemetryUdp = new UdpClient(AddressFamily.InterNetwork);
             _telemetryUdp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _telemetryUdp.Client.Bind(new IPEndPoint(IPAddress.Any, _udpPort));
 
-            // 3. Open Discovery UDP Socket (Port 19842)
+            // Open Discovery UDP Socket (Port 19842)
             _discoveryUdp = new UdpClient(AddressFamily.InterNetwork);
             _discoveryUdp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _discoveryUdp.EnableBroadcast = true;
@@ -203,7 +203,7 @@ public sealed class LanTransportServer : ITransportServer
                     cleanPath.Equals("/health", StringComparison.OrdinalIgnoreCase))
                 {
                     var (activeSim, sessionActive, _) = _bridgeStateProvider();
-                    var healthPayload = $"{{\"status\":\"ok\",\"protocol\":1,\"activeSim\":\"{activeSim}\",\"sessionActive\":{(sessionActive ? "true" : "false")}}}";
+                    var healthPayload = $"{{\"status\":\"ok\",\"protocol\":{ProtocolConstants.ProtocolVersion},\"activeSim\":\"{activeSim}\",\"sessionActive\":{(sessionActive ? "true" : "false")}}}";
                     await WriteHttpResponseAsync(stream, "200 OK", Encoding.UTF8.GetBytes(healthPayload), "application/json", allowedOrigin, false, ct).ConfigureAwait(false);
                     return;
                 }
@@ -217,7 +217,7 @@ public sealed class LanTransportServer : ITransportServer
                     {
                         app = "DalraVia.Bridge",
                         version = typeof(LanTransportServer).Assembly.GetName().Version?.ToString(3) ?? "1.0.0",
-                        protocol = (byte)1,
+                        protocol = ProtocolConstants.ProtocolVersion,
                         engineHz = Math.Round(snapshot.EngineHz, 1),
                         activeSimId = snapshot.ActiveSimId,
                         sessionActive = snapshot.SessionActive,
@@ -241,7 +241,7 @@ public sealed class LanTransportServer : ITransportServer
                     return;
                 }
 
-                if (!cleanPath.StartsWith("/dalravia/v1", StringComparison.OrdinalIgnoreCase))
+                if (!cleanPath.StartsWith(ProtocolConstants.WebSocketPath, StringComparison.OrdinalIgnoreCase))
                 {
                     await WriteHttpResponseAsync(stream, "404 Not Found", [], null, allowedOrigin, false, ct).ConfigureAwait(false);
                     return;
@@ -323,7 +323,7 @@ public sealed class LanTransportServer : ITransportServer
 
         if (contentLength > MaxPresetBodyBytes)
         {
-            await WriteHttpResponseAsync(stream, "413 Payload Too Large", Encoding.UTF8.GetBytes("{\"error\":\"payload_too_large\",\"maxBytes\":65536}"), "application/json", allowedOrigin, false, ct).ConfigureAwait(false);
+            await WriteHttpResponseAsync(stream, "413 Payload Too Large", Encoding.UTF8.GetBytes($"{{\"error\":\"payload_too_large\",\"maxBytes\":{MaxPresetBodyBytes}}}"), "application/json", allowedOrigin, false, ct).ConfigureAwait(false);
             return;
         }
 
@@ -356,7 +356,7 @@ public sealed class LanTransportServer : ITransportServer
         var bridgeState = _bridgeStateProvider();
         var pushMessage = new PresetPushMessage
         {
-            TsMs = (long)bridgeState.ServerTimeMs,
+            TsMs = bridgeState.ServerTimeMs,
             Preset = presetElement
         };
 
@@ -709,7 +709,7 @@ public sealed class LanTransportServer : ITransportServer
             {
                 var result = await _discoveryUdp.ReceiveAsync(ct).ConfigureAwait(false);
                 var text = Encoding.UTF8.GetString(result.Buffer).Trim();
-                if (string.Equals(text, "DALRAVIA_DISCOVER_V1", StringComparison.Ordinal))
+                if (string.Equals(text, ProtocolConstants.DiscoveryProbePayload, StringComparison.Ordinal))
                 {
                     var payload = BuildBeaconPayload();
                     await _discoveryUdp.SendAsync(payload, result.RemoteEndPoint, ct).ConfigureAwait(false);
@@ -727,11 +727,11 @@ public sealed class LanTransportServer : ITransportServer
         var msg = new DiscoveryBeaconMessage
         {
             Protocol = "dalravia",
-            Version = 1,
+            Version = ProtocolConstants.ProtocolVersion,
             HostName = Environment.MachineName,
             TcpPort = _tcpPort,
             UdpPort = _udpPort,
-            BtUuid = "e8b5d400-7e1e-4d0a-9c2a-44415348444f",
+            BtUuid = ProtocolConstants.BluetoothServiceUuid,
             ActiveSim = activeSim,
             SessionActive = sessionActive
         };
@@ -850,12 +850,12 @@ public sealed class LanTransportServer : ITransportServer
             switch (msg)
             {
                 case HelloMessage hello:
-                    if (hello.ProtocolVersion != 1)
+                    if (hello.ProtocolVersion != ProtocolConstants.ProtocolVersion)
                     {
                         await SendControlAsync(new ErrorMessage
                         {
                             Seq = ++_serverSeq,
-                            TsMs = (long)bridgeState.ServerTimeMs,
+                            TsMs = bridgeState.ServerTimeMs,
                             Code = "UNSUPPORTED_VERSION",
                             Message = $"Client requested protocolVersion={hello.ProtocolVersion}, bridge supports v1.",
                             Recoverable = false
@@ -866,28 +866,28 @@ public sealed class LanTransportServer : ITransportServer
 
                     ClientName = string.IsNullOrWhiteSpace(hello.ClientName) ? "DalraVia Client" : hello.ClientName;
                     TransportType = string.IsNullOrWhiteSpace(hello.Transport) ? "wifi" : hello.Transport;
-                    RequestedGroups = (TelemetryGroupMask)(hello.RequestedGroups & 0x1F);
+                    RequestedGroups = (TelemetryGroupMask)hello.RequestedGroups & TelemetryGroupMask.All;
 
-                    if (hello.UdpPort > 0 && hello.UdpPort <= 65535)
+                    if (hello.UdpPort > 0 && hello.UdpPort <= IPEndPoint.MaxPort)
                     {
                         _clientUdpEndpoint = new IPEndPoint(_remoteIp, hello.UdpPort);
                     }
 
                     ActiveTransport = hello.PreferUdp && _clientUdpEndpoint is not null ? "udp" : "ws_binary";
-                    var welcome = _stateProvider();
+                    var latestState = _stateProvider();
 
                     await SendControlAsync(new WelcomeMessage
                     {
                         Seq = ++_serverSeq,
-                        TsMs = (long)bridgeState.ServerTimeMs,
-                        ProtocolVersion = 1,
+                        TsMs = bridgeState.ServerTimeMs,
+                        ProtocolVersion = ProtocolConstants.ProtocolVersion,
                         BridgeVersion = "1.0.0",
                         HostName = Environment.MachineName,
                         ActiveTransport = ActiveTransport,
                         UdpPort = _bridgeUdpPort,
                         SupportedGroups = (uint)TelemetryGroupMask.All,
                         MaxRateHz = 60,
-                        SessionActive = welcome.SessionActive
+                        SessionActive = latestState.SessionActive
                     }, ct).ConfigureAwait(false);
 
                     if (!_handshakeDone)
@@ -910,9 +910,9 @@ public sealed class LanTransportServer : ITransportServer
                     await SendControlAsync(new PongMessage
                     {
                         Seq = ++_serverSeq,
-                        TsMs = (long)bridgeState.ServerTimeMs,
+                        TsMs = bridgeState.ServerTimeMs,
                         Nonce = ping.Nonce,
-                        ServerTsMs = (long)bridgeState.ServerTimeMs,
+                        ServerTsMs = bridgeState.ServerTimeMs,
                         ActiveTransport = ActiveTransport
                     }, ct).ConfigureAwait(false);
                     break;
@@ -929,7 +929,7 @@ public sealed class LanTransportServer : ITransportServer
                     await SendControlAsync(new ErrorMessage
                     {
                         Seq = ++_serverSeq,
-                        TsMs = (long)bridgeState.ServerTimeMs,
+                        TsMs = bridgeState.ServerTimeMs,
                         Code = "INVALID_MESSAGE",
                         Message = "Unrecognized JSON control message.",
                         Recoverable = true
@@ -940,7 +940,7 @@ public sealed class LanTransportServer : ITransportServer
 
         private async Task SendTelemetryLoopAsync(CancellationToken ct)
         {
-            var framedScratch = new byte[8 + 204];
+            var framedScratch = new byte[ProtocolConstants.MaxTelemetryFrameSize + ProtocolConstants.StreamFramingOverhead];
             await foreach (var packet in _channel.Reader.ReadAllAsync(ct).ConfigureAwait(false))
             {
                 if (!_handshakeDone) continue;

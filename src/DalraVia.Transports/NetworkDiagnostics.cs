@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using DalraVia.Protocol;
 
 namespace DalraVia.Transports;
 
@@ -74,9 +75,9 @@ public static class NetworkInterfaceHelper
 
     private static uint? TryGetIpv4InterfaceMetric(uint interfaceIndex)
     {
-        // Family 2 is AF_INET, so this asks for the IPv4 settings of the interface. A non-zero
+        // Family InterNetwork is AF_INET, so this asks for the IPv4 settings of the interface. A non-zero
         // result means no row was found or the call failed, and the metric is reported as unknown.
-        var row = new MIB_IPINTERFACE_ROW { Family = 2, InterfaceIndex = interfaceIndex };
+        var row = new MIB_IPINTERFACE_ROW { Family = (ushort)AddressFamily.InterNetwork, InterfaceIndex = interfaceIndex };
         int result = GetIpInterfaceEntry(ref row);
         return result == 0 ? row.Metric : null;
     }
@@ -342,7 +343,7 @@ public static class NetworkInterfaceHelper
 
 public static class QrPairingUriBuilder
 {
-    public static string BuildPairingUrl(string ipAddress, string pairingToken, int tcpPort = 19840, int udpPort = 19841, string? hostName = null)
+    public static string BuildPairingUrl(string ipAddress, string pairingToken, int tcpPort = ProtocolConstants.DefaultTcpPort, int udpPort = ProtocolConstants.DefaultUdpPort, string? hostName = null)
     {
         // A null or whitespace host name falls back to the machine name.
         string safeName = Uri.EscapeDataString(string.IsNullOrWhiteSpace(hostName) ? Environment.MachineName : hostName);
