@@ -75,7 +75,7 @@ public static class NetworkInterfaceHelper
 
     private static uint? TryGetIpv4InterfaceMetric(uint interfaceIndex)
     {
-        // Family InterNetwork is AF_INET, so this asks for the IPv4 settings of the interface. A non-zero
+        // InterNetwork is AF_INET, so this asks for the IPv4 settings of the interface. A non-zero
         // result means no row was found or the call failed, and the metric is reported as unknown.
         var row = new MIB_IPINTERFACE_ROW { Family = (ushort)AddressFamily.InterNetwork, InterfaceIndex = interfaceIndex };
         int result = GetIpInterfaceEntry(ref row);
